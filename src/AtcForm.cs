@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace JalreLor;
 
 public sealed class AtcForm : System.Windows.Forms.Form {
-    private const string DefaultBaseUrl = "https://ctrl.rentatra.example";
+    internal static readonly string DefaultBaseUrl = Environment.GetEnvironmentVariable("JALRELOR_API_URL") is { Length: > 0 } url ? url : "https://ctrl.rentatra.example";
 
     private readonly AtcApi _api = new(DefaultBaseUrl, "203.0.113.10");
     private readonly System.Windows.Forms.Timer _trafficTimer = new() { Interval = 3000 };

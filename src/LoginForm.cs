@@ -8,7 +8,7 @@ public sealed class LoginForm : Form
     private AccountSeatsResponse? _accountSeats;
     private bool _syncingPassword;
     private SeatPick? _lastPick;
-    private readonly AtcApi _api = new("https://ctrl.rentatra.example", "203.0.113.10");
+    private readonly AtcApi _api = new(AtcForm.DefaultBaseUrl, "203.0.113.10");
     private readonly TextBox _txtEmail = new();
     private readonly TextBox _txtPassword = new();
     private readonly CheckBox _chkRemember = new();

@@ -1,0 +1,68 @@
+using System.Reflection;
+using JalreLor;
+
+namespace JalreLor.Tests;
+
+public class RadarPanelTests
+{
+    static readonly RadarAirport Airport = new() { Icao = "ZSPD", Name = "Pudong", Lat = 31.14, Lon = 121.80 };
+
+    static void Call(Control control, string method, EventArgs args) =>
+        typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [args]);
+
+    static double RangeKm(RadarPanel radar) =>
+        (double)typeof(RadarPanel).GetField("_rangeKm", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(radar);
+
+    static void Wheel(RadarPanel radar, int delta, int times)
+    {
+        for (var i = 0; i < times; i++) Call(radar, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 10, 10, delta));
+    }
+
+    [Fact]
+    public void AClickOnADrawnTargetSelectsItAndRaisesTargetClicked()
+    {
+        using var radar = new RadarPanel { Size = new Size(424, 456) };
+        var target = new TrafficItem { Callsign = "CES501", Lat = Airport.Lat, Lon = Airport.Lon, InScope = true };
+        radar.SetData([target], Airport, new RadarScope { Radius = 30000 }, null);
+        using (var bmp = new Bitmap(radar.Width, radar.Height))
+        using (var g = Graphics.FromImage(bmp))
+            Call(radar, "OnPaint", new PaintEventArgs(g, radar.ClientRectangle));
+        TrafficItem? clicked = null;
+        radar.TargetClicked += item => clicked = item;
+
+        // The centre of the drawing area: 12 + 400 / 2 across, 30 + 400 / 2 down.
+        Call(radar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 60, 60, 0));
+        Assert.Null(clicked);
+        Call(radar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 214, 232, 0));
+        Assert.Same(target, clicked);
+        Assert.Equal("CES501", typeof(RadarPanel).GetField("_selected", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(radar));
+    }
+
+    [Fact]
+    public void TheWheelZoomsWithinTheRangeBounds()
+    {
+        using var radar = new RadarPanel();
+        radar.SetData([], Airport, new RadarScope { Radius = 80000 }, null);
+        Assert.Equal(92, RangeKm(radar), 6);
+        Wheel(radar, 120, 1);
+        Assert.Equal(73.6, RangeKm(radar), 6);
+        Wheel(radar, 120, 20);
+        Assert.Equal(23, RangeKm(radar), 6);
+        Wheel(radar, -120, 40);
+        Assert.Equal(552, RangeKm(radar), 6);
+        radar.SetData([], Airport, new RadarScope { Radius = 500000 }, null);
+        Assert.Equal(600, RangeKm(radar), 6);
+        radar.SetData([], Airport, new RadarScope { Radius = 5000 }, null);
+        Wheel(radar, 120, 20);
+        Assert.Equal(3, RangeKm(radar), 6);
+    }
+
+    [Fact]
+    public void WithoutACentreTheWheelDoesNothing()
+    {
+        using var radar = new RadarPanel();
+        radar.SetData([], null, new RadarScope { Radius = 80000 }, null);
+        Wheel(radar, 120, 3);
+        Assert.Equal(92, RangeKm(radar), 6);
+    }
+}
