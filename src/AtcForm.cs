@@ -671,14 +671,16 @@ public sealed class AtcForm : System.Windows.Forms.Form {
             _pingTimer.Stop();
             _emergencyTimer.Stop();
             _voiceClient.Disconnect();
+            var logout = Task.CompletedTask;
             if (!_sessionLost && !string.IsNullOrEmpty(_token)) {
                 try {
-                    _ = _api.LogoutAsync();
+                    logout = _api.LogoutAsync();
                 } catch {
                     // 注销失败不影响关闭
                 }
             }
-            _api.Dispose();
+            // Disposing the client cancels its pending requests, so it waits for the logout.
+            logout.ContinueWith(_ => _api.Dispose());
         };
         var clockTimer = new System.Windows.Forms.Timer { Interval = 1000 };
         clockTimer.Tick += (_, _) => {

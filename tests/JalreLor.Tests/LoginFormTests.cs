@@ -17,7 +17,7 @@ public class LoginFormTests(StandInServer server)
     }
 
     [Fact]
-    public void SavedCredentialsPrefillTheDialogAndUncheckingForgetsThem() => Ui.Run(async () =>
+    public void SavedCredentialsPrefillTheDialogAndUncheckingForgetsThem() => Ui.Run(() =>
     {
         AtcCredentialStore.Save(StandInServer.Account, StandInServer.Passphrase);
         using var form = new LoginForm();
@@ -27,7 +27,6 @@ public class LoginFormTests(StandInServer server)
         Assert.True(remember.Checked);
         remember.Checked = false;
         Assert.Null(AtcCredentialStore.Load());
-        await Task.CompletedTask;
     });
 
     [Fact]

@@ -10,8 +10,7 @@ public class RadarPanelTests
     static void Call(Control control, string method, EventArgs args) =>
         typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [args]);
 
-    static double RangeKm(RadarPanel radar) =>
-        (double)typeof(RadarPanel).GetField("_rangeKm", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(radar);
+    static double RangeKm(RadarPanel radar) => radar.Get<double>("_rangeKm");
 
     static void Wheel(RadarPanel radar, int delta, int times)
     {
@@ -19,7 +18,7 @@ public class RadarPanelTests
     }
 
     [Fact]
-    public void AClickOnADrawnTargetSelectsItAndRaisesTargetClicked()
+    public void AClickOnADrawnTargetSelectsItAndRaisesTargetClicked() => Ui.Run(() =>
     {
         using var radar = new RadarPanel { Size = new Size(424, 456) };
         var target = new TrafficItem { Callsign = "CES501", Lat = Airport.Lat, Lon = Airport.Lon, InScope = true };
@@ -35,11 +34,11 @@ public class RadarPanelTests
         Assert.Null(clicked);
         Call(radar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 214, 232, 0));
         Assert.Same(target, clicked);
-        Assert.Equal("CES501", typeof(RadarPanel).GetField("_selected", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(radar));
-    }
+        Assert.Equal("CES501", radar.Get<string>("_selected"));
+    });
 
     [Fact]
-    public void TheWheelZoomsWithinTheRangeBounds()
+    public void TheWheelZoomsWithinTheRangeBounds() => Ui.Run(() =>
     {
         using var radar = new RadarPanel();
         radar.SetData([], Airport, new RadarScope { Radius = 80000 }, null);
@@ -55,14 +54,14 @@ public class RadarPanelTests
         radar.SetData([], Airport, new RadarScope { Radius = 5000 }, null);
         Wheel(radar, 120, 20);
         Assert.Equal(3, RangeKm(radar), 6);
-    }
+    });
 
     [Fact]
-    public void WithoutACentreTheWheelDoesNothing()
+    public void WithoutACentreTheWheelDoesNothing() => Ui.Run(() =>
     {
         using var radar = new RadarPanel();
         radar.SetData([], null, new RadarScope { Radius = 80000 }, null);
         Wheel(radar, 120, 3);
         Assert.Equal(92, RangeKm(radar), 6);
-    }
+    });
 }

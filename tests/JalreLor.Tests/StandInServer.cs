@@ -79,6 +79,8 @@ public static class Ui
         return context!;
     });
 
+    public static void Run(Action body) => Run(() => { body(); return Task.CompletedTask; });
+
     public static void Run(Func<Task> body)
     {
         var done = new TaskCompletionSource<bool>();
