@@ -69,6 +69,11 @@ public class AtcFormTests(StandInServer server)
         form.Get<DataGridView>("_grid").Call("OnCellDoubleClick", new DataGridViewCellEventArgs(0, Grid(form).CurrentRow!.Index));
         Assert.Equal("CCA1801 ", form.Get<TextBox>("_txtMessage").Text);
 
+        var radarTarget = Grid(form).Rows.Cast<DataGridViewRow>().Select(r => (TrafficItem)r.Tag).First(i => i.Callsign == "CES5101");
+        form.Get<RadarPanel>("_radar").Get<Action<TrafficItem>>("TargetActivated")(radarTarget);
+        Assert.Equal("CES5101", form.Get<ComboBox>("_cboTo").Text);
+        Assert.Contains("MU5101", form.Get<TextBox>("_txtDetail").Text);
+        Select(form, "CCA1801");
         await form.CallAsync("RunQuickCommandAsync", "landing");
         Assert.Contains("[发送] ZSPD_TWR → CCA1801: CCA1801，可以落地，脱离跑道报", Log(form));
         Select(form, "JAL081");
@@ -105,7 +110,7 @@ public class AtcFormTests(StandInServer server)
             var token = form.Get<string>("_token");
             form.Get<System.Windows.Forms.Timer>("_pingTimer").Stop();
             typeof(AtcForm).GetField("_api", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                .SetValue(form, new AtcApi("http://127.0.0.1:9"));
+                .SetValue(form, new AtcApi(server.Url + "/unreachable"));
             await form.CallAsync("RefreshPingAsync");
             await form.CallAsync("RefreshPingAsync");
             Assert.False(form.NeedsRelogin);

@@ -36,7 +36,7 @@ public sealed class StandInServer : IDisposable
         for (var i = 0; ; i++)
         {
             try { api.PingAsync().GetAwaiter().GetResult(); break; }
-            catch when (i < 150) { Thread.Sleep(200); }
+            catch when (i < 150 && !_process.HasExited) { Thread.Sleep(200); }
         }
     }
 
