@@ -31,11 +31,18 @@ public class AtcFormTests(StandInServer server)
         grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => ((TrafficItem)r.Tag).Callsign == callsign).Cells[0];
     }
 
-    static async Task CloseWarningAsync(Task lost)
+    /// <summary>Ends the session, closing the warning box that it shows from a timer, as the box's own loop runs.</summary>
+    static async Task CloseWarningAsync(Func<Task> loseSession)
     {
-        await Ui.Until(() => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name.Contains("MessageBox")), "the warning box");
-        Application.OpenForms.Cast<Form>().First(f => f.GetType().Name.Contains("MessageBox")).Close();
-        await lost;
+        var closed = 0;
+        using var closer = new System.Windows.Forms.Timer { Interval = 50 };
+        closer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) { box.Close(); closed++; }
+        };
+        closer.Start();
+        await loseSession();
+        Assert.Equal(1, closed);
     }
 
     [Fact]
@@ -115,7 +122,7 @@ public class AtcFormTests(StandInServer server)
             await form.CallAsync("RefreshPingAsync");
             Assert.False(form.NeedsRelogin);
             Assert.Equal("延时：不可达", form.Get<ToolStripStatusLabel>("_statusPing").Text);
-            await CloseWarningAsync(form.CallAsync("RefreshPingAsync"));
+            await CloseWarningAsync(() => form.CallAsync("RefreshPingAsync"));
             Assert.True(form.NeedsRelogin);
             Assert.Contains("连续 3 次无法连接", Log(form));
             await server.LogoutAsync(token);
@@ -123,7 +130,7 @@ public class AtcFormTests(StandInServer server)
         using (var form = await OpenAsync())
         {
             await server.LogoutAsync(form.Get<string>("_token"));
-            await CloseWarningAsync(form.CallAsync("RefreshTrafficAsync"));
+            await CloseWarningAsync(() => form.CallAsync("RefreshTrafficAsync"));
             Assert.True(form.NeedsRelogin);
             Assert.Contains("席位登录令牌已失效（HTTP 401）", Log(form));
         }
