@@ -53,7 +53,7 @@ public sealed class AtcVoiceClient(Action<string> log)
         }
         _ws = ws;
         Connected = true;
-        Status = "已连接 " + Channel;
+        Status = "频道 " + Channel;
         OpenDevices();
         _ = ReceiveLoopAsync(ws);
         return true;

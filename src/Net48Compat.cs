@@ -5,7 +5,7 @@ using System.Net.Sockets;
 
 namespace JalreLor
 {
-    public enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+    public enum HighDpiMode { PerMonitorV2 }
 
     /// <summary>Stands for .NET's handler: keeps its settings, but on net48 it connects through
     /// HttpClientHandler's own name resolution, the ConnectCallback's fallback path.</summary>

@@ -171,7 +171,7 @@ app.Map("/voice", async context =>
                 try { await other.SendAsync(data, WebSocketMessageType.Binary); } catch (WebSocketException) { }
         }
     }
-    catch (WebSocketException) { }
+    catch (Exception) { } // a member that drops its connection just leaves the channel
     finally { lock (state) state.Channels.Remove((grant.Channel, me)); }
 });
 
