@@ -24,10 +24,10 @@ public class AtcApiTests(StandInServer server)
 
         var refused = await Assert.ThrowsAsync<AtcApiException>(() => api.SayAsync("*", " "));
         Assert.Equal((400, "消息内容不能为空"), (refused.StatusCode, refused.Message));
-        var token = typeof(AtcApi).GetField("_token", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(api);
+        var token = api.Get<string>("_token");
         await api.LogoutAsync();
         Assert.DoesNotContain((await api.GetSeatsAsync()).Seats, s => s.Online);
-        api.SetToken((string)token);
+        api.SetToken(token);
         Assert.Equal(401, (await Assert.ThrowsAsync<AtcApiException>(() => api.GetTrafficAsync())).StatusCode);
     }
 }

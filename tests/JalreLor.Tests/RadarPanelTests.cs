@@ -1,4 +1,3 @@
-using System.Reflection;
 using JalreLor;
 
 namespace JalreLor.Tests;
@@ -7,14 +6,11 @@ public class RadarPanelTests
 {
     static readonly RadarAirport Airport = new() { Icao = "ZSPD", Name = "Pudong", Lat = 31.14, Lon = 121.80 };
 
-    static void Call(Control control, string method, EventArgs args) =>
-        typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [args]);
-
     static double RangeKm(RadarPanel radar) => radar.Get<double>("_rangeKm");
 
     static void Wheel(RadarPanel radar, int delta, int times)
     {
-        for (var i = 0; i < times; i++) Call(radar, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 10, 10, delta));
+        for (var i = 0; i < times; i++) radar.Call("OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 10, 10, delta));
     }
 
     [Fact]
@@ -25,14 +21,14 @@ public class RadarPanelTests
         radar.SetData([target], Airport, new RadarScope { Radius = 30000 }, null);
         using (var bmp = new Bitmap(radar.Width, radar.Height))
         using (var g = Graphics.FromImage(bmp))
-            Call(radar, "OnPaint", new PaintEventArgs(g, radar.ClientRectangle));
+            radar.Call("OnPaint", new PaintEventArgs(g, radar.ClientRectangle));
         TrafficItem? clicked = null;
         radar.TargetClicked += item => clicked = item;
 
         // The centre of the drawing area: 12 + 400 / 2 across, 30 + 400 / 2 down.
-        Call(radar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 60, 60, 0));
+        radar.Call("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 60, 60, 0));
         Assert.Null(clicked);
-        Call(radar, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 214, 232, 0));
+        radar.Call("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 214, 232, 0));
         Assert.Same(target, clicked);
         Assert.Equal("CES501", radar.Get<string>("_selected"));
     });
