@@ -877,6 +877,7 @@ public sealed class AtcForm : System.Windows.Forms.Form {
         foreach (System.Windows.Forms.DataGridViewRow row in _grid.Rows) {
             if (row.Tag is TrafficItem item && item.Emg) ApplyEmergencyStyle(row);
         }
+        _grid.Invalidate();
     }
 
     /// <summary>
