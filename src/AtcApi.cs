@@ -69,7 +69,8 @@ public sealed class AtcApi : IDisposable
         {
             NoDelay = true,
         };
-        await s.ConnectAsync(endPoint, ct);
+        try { await s.ConnectAsync(endPoint, ct); }
+        catch { s.Dispose(); throw; }
         return new System.Net.Sockets.NetworkStream(s, ownsSocket: true);
     }
 

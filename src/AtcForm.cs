@@ -687,6 +687,7 @@ public sealed class AtcForm : System.Windows.Forms.Form {
             _lblClock.Text = "UTC " + DateTime.UtcNow.ToString("HH:mm:ss");
         };
         clockTimer.Start();
+        FormClosed += (_, _) => clockTimer.Dispose();
     }
 
     /// <summary>
@@ -1132,6 +1133,13 @@ public sealed class AtcForm : System.Windows.Forms.Form {
                 _statusVoice.ForeColor = Theme.Red;
                 AppendLog("语音连接失败：" + _voiceClient.LastError);
             }
+        } catch (Exception ex) {
+            _btnVoice.Text = "连接语音";
+            _lblVoice.Text = "语音：连接失败";
+            _lblVoice.ForeColor = Theme.Red;
+            _statusVoice.Text = "语音：连接失败";
+            _statusVoice.ForeColor = Theme.Red;
+            AppendLog("语音连接失败：" + ex.Message);
         } finally {
             _voiceBusy = false;
             _btnVoice.Enabled = !string.IsNullOrEmpty(_token) && _voice != null && !string.IsNullOrWhiteSpace(_voice.Url);

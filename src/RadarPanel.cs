@@ -207,7 +207,7 @@ public sealed class RadarPanel : Control
         g.DrawString(time, Theme.UiFontSmall, Brushes.DimGray, Width - timeSize.Width - 12, (float)Height - 20);
     }
 
-    static void DrawTarget(Graphics g, TrafficItem item, float x, float y, Color color, bool selected)
+    void DrawTarget(Graphics g, TrafficItem item, float x, float y, Color color, bool selected)
     {
         // A missing heading draws the symbol pointing north. With y growing downward this rotation
         // is clockwise, so heading 90 turns the nose (0,−7) to (7,0).
@@ -240,7 +240,7 @@ public sealed class RadarPanel : Control
         var labelX = x + 8.0f;
         // If the label would run past the right edge, it is placed to the left of the symbol
         // instead.
-        if (labelX + labelSize.Width > 12 + (g.VisibleClipBounds.Width - 20))
+        if (labelX + labelSize.Width > 12 + (Width - 20))
             labelX = x - labelSize.Width - 8;
         using (var brush = new SolidBrush(color))
         {

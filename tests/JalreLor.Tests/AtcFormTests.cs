@@ -116,8 +116,7 @@ public class AtcFormTests(StandInServer server)
         {
             var token = form.Get<string>("_token");
             form.Get<System.Windows.Forms.Timer>("_pingTimer").Stop();
-            typeof(AtcForm).GetField("_api", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                .SetValue(form, new AtcApi(server.Url + "/unreachable"));
+            form.Set("_api", new AtcApi(server.Url + "/unreachable"));
             await form.CallAsync("RefreshPingAsync");
             await form.CallAsync("RefreshPingAsync");
             Assert.False(form.NeedsRelogin);
@@ -137,7 +136,7 @@ public class AtcFormTests(StandInServer server)
     });
 
     [Fact]
-    public void TheConsoleConnectsVoiceOnLoadAndItsButtonTogglesIt() => Ui.Run(async () =>
+    public void TheConsoleConnectsVoiceOnLoadAndItsButtonTogglesItOrShowsAFailure() => Ui.Run(async () =>
     {
         using var form = await OpenAsync();
         var label = form.Get<Label>("_lblVoice");
@@ -151,6 +150,16 @@ public class AtcFormTests(StandInServer server)
         Assert.Equal("连接语音", button.Text);
         button.PerformClick();
         await Ui.Until(() => label.Text.Contains("ZSPD_118.100"), "voice again");
+
+        button.PerformClick();
+        var api = form.Get<AtcApi>("_api");
+        form.Set("_api", new AtcApi("http://127.0.0.1:1"));
+        await form.CallAsync("ConnectVoiceAsync");
+        Assert.Equal("语音：连接失败", label.Text);
+        Assert.Equal("连接语音", button.Text);
+        Assert.True(button.Enabled);
+        Assert.Contains("语音连接失败：", Log(form));
+        form.Set("_api", api);
         form.Close();
     });
 

@@ -103,6 +103,8 @@ public static class Ui
 
     public static T Get<T>(this object owner, string field) => (T)owner.GetType().GetField(field, Private)!.GetValue(owner);
 
+    public static void Set(this object owner, string field, object value) => owner.GetType().GetField(field, Private)!.SetValue(owner, value);
+
     public static object Call(this object owner, string method, params object[] args) =>
         owner.GetType().GetMethod(method, Private)!.Invoke(owner, args);
 
