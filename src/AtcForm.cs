@@ -8,7 +8,7 @@ namespace JalreLor;
 public sealed class AtcForm : System.Windows.Forms.Form {
     internal static readonly string DefaultBaseUrl = Environment.GetEnvironmentVariable("JALRELOR_API_URL") is { Length: > 0 } url ? url : "https://ctrl.rentatra.example";
 
-    private readonly AtcApi _api = new(DefaultBaseUrl, "203.0.113.10");
+    private readonly AtcApi _api = new(DefaultBaseUrl, AtcApi.OriginIp);
     private readonly System.Windows.Forms.Timer _trafficTimer = new() { Interval = 3000 };
     private readonly System.Windows.Forms.Timer _inboxTimer = new() { Interval = 3000 };
     private readonly System.Windows.Forms.Timer _pingTimer = new() { Interval = 5000 };
@@ -917,8 +917,7 @@ public sealed class AtcForm : System.Windows.Forms.Form {
             return;
         }
 
-        var row = _grid.CurrentRow;
-        var item = row?.Tag as TrafficItem;
+        var item = _grid.CurrentRow?.Tag as TrafficItem;
         var callsign = item?.Callsign ?? SelectedCallsign();
         if (string.IsNullOrWhiteSpace(callsign)) {
             AppendLog("常用指令：请先在左侧航班列表选择一架航空器。");
@@ -930,21 +929,21 @@ public sealed class AtcForm : System.Windows.Forms.Form {
         }
 
         var airport = _currentSeat?.Airport?.Trim() ?? "";
-        var dep = string.IsNullOrWhiteSpace(airport) ? "塔台" : airport + " 塔台";
+        var tower = string.IsNullOrWhiteSpace(airport) ? "塔台" : airport + " 塔台";
 
         string message;
         switch (kind) {
             case "pushback":
-                message = callsign + "，" + dep + "，推出许可，报告准备好滑行";
+                message = callsign + "，" + tower + "，推出许可，报告准备好滑行";
                 break;
             case "taxi":
-                message = callsign + "，" + dep + "，沿滑行道滑至跑道等待点，报告";
+                message = callsign + "，" + tower + "，沿滑行道滑至跑道等待点，报告";
                 break;
             case "lineup":
-                message = callsign + "，" + dep + "，进跑道等待，注意五边";
+                message = callsign + "，" + tower + "，进跑道等待，注意五边";
                 break;
             case "takeoff":
-                message = callsign + "，" + dep + "，可以起飞，离地报";
+                message = callsign + "，" + tower + "，可以起飞，离地报";
                 break;
             case "climb":
                 message = callsign + "，上升高度，按计划巡航高度";

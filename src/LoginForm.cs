@@ -8,8 +8,8 @@ public sealed class LoginForm : Form
     private AccountSeatsResponse? _accountSeats;
     private bool _syncingPassword;
     private SeatPick? _lastPick;
-    private readonly AtcApi _api = new(AtcForm.DefaultBaseUrl, "203.0.113.10");
-    private readonly TextBox _txtEmail = new();
+    private readonly AtcApi _api = new(AtcForm.DefaultBaseUrl, AtcApi.OriginIp);
+    private readonly TextBox _txtControllerId = new();
     private readonly TextBox _txtPassword = new();
     private readonly CheckBox _chkRemember = new();
     private readonly Button _btnAccount = new();
@@ -56,8 +56,8 @@ public sealed class LoginForm : Form
         var saved = AtcCredentialStore.Load();
         if (saved is not null)
         {
-            _txtEmail.Text = saved.Value.Item1;
-            _txtPassword.Text = saved.Value.Item2;
+            _txtControllerId.Text = saved.Value.ControllerId;
+            _txtPassword.Text = saved.Value.Password;
             _chkRemember.Checked = true;
             _lblStatus.Text = "已载入本机保存的管制 ID 和口令；可直接验证，也可修改后重新保存。";
         }
@@ -74,8 +74,8 @@ public sealed class LoginForm : Form
         _accountPanel.Controls.Add(new Label { Text = "1 · 管制 ID 登录", Font = new Font("Microsoft YaHei UI", 12, FontStyle.Bold), ForeColor = Theme.Text, AutoSize = true, Location = new Point(22, 16) });
         _accountPanel.Controls.Add(new Label { Text = "使用 ctrl.rentatra.example 管制员中心分配的管制 ID + 管制口令；不是 hub 邮箱。", Font = Theme.UiFontSmall, ForeColor = Theme.Muted, AutoSize = true, Location = new Point(24, 46) });
         _accountPanel.Controls.Add(new Label { Text = "管制 ID", ForeColor = Theme.Muted, AutoSize = true, Location = new Point(24, 78) });
-        _txtEmail.SetBounds(110, 74, 300, 28); _txtEmail.BackColor = Theme.Panel2; _txtEmail.ForeColor = Theme.Text; _txtEmail.BorderStyle = BorderStyle.FixedSingle; _txtEmail.PlaceholderText = "XWY_CTL123456";
-        _accountPanel.Controls.Add(_txtEmail);
+        _txtControllerId.SetBounds(110, 74, 300, 28); _txtControllerId.BackColor = Theme.Panel2; _txtControllerId.ForeColor = Theme.Text; _txtControllerId.BorderStyle = BorderStyle.FixedSingle; _txtControllerId.PlaceholderText = "XWY_CTL123456";
+        _accountPanel.Controls.Add(_txtControllerId);
         _accountPanel.Controls.Add(new Label { Text = "管制口令", ForeColor = Theme.Muted, AutoSize = true, Location = new Point(24, 116) });
         _txtPassword.SetBounds(110, 112, 300, 28); _txtPassword.BackColor = Theme.Panel2; _txtPassword.ForeColor = Theme.Text; _txtPassword.BorderStyle = BorderStyle.FixedSingle; _txtPassword.UseSystemPasswordChar = true; _txtPassword.PlaceholderText = "管制口令";
         _accountPanel.Controls.Add(_txtPassword);
@@ -133,7 +133,7 @@ public sealed class LoginForm : Form
     private async Task LoginAccountAsync()
     {
         // Trimmed and upper-cased, so the same ID is sent and saved whatever the user typed.
-        var controllerId = _txtEmail.Text.Trim().ToUpperInvariant();
+        var controllerId = _txtControllerId.Text.Trim().ToUpperInvariant();
         var password = _txtPassword.Text;
         if (string.IsNullOrWhiteSpace(controllerId) || string.IsNullOrWhiteSpace(password)) { ShowStatus("请填写管制 ID 和管制口令。", true); return; }
         // The button is disabled while the request runs so it cannot be sent twice; finally

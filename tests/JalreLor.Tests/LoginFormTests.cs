@@ -11,7 +11,7 @@ public class LoginFormTests(StandInServer server)
     {
         var form = new LoginForm();
         form.Show();
-        form.Get<TextBox>("_txtEmail").Text = id;
+        form.Get<TextBox>("_txtControllerId").Text = id;
         form.Get<TextBox>("_txtPassword").Text = passphrase;
         return form;
     }
@@ -21,7 +21,7 @@ public class LoginFormTests(StandInServer server)
     {
         AtcCredentialStore.Save(StandInServer.Account, StandInServer.Passphrase);
         using var form = new LoginForm();
-        Assert.Equal(StandInServer.Account, form.Get<TextBox>("_txtEmail").Text);
+        Assert.Equal(StandInServer.Account, form.Get<TextBox>("_txtControllerId").Text);
         Assert.Equal(StandInServer.Passphrase, form.Get<TextBox>("_txtPassword").Text);
         var remember = form.Get<CheckBox>("_chkRemember");
         Assert.True(remember.Checked);
