@@ -98,9 +98,8 @@ public sealed class RadarPanel : Control
             return;
         }
 
-        // Here cx holds the latitude and cy the longitude, not screen coordinates.
-        var cx = center.Value.Lat;
-        var cy = center.Value.Lon;
+        var centerLat = center.Value.Lat;
+        var centerLon = center.Value.Lon;
         float margin = 30, bottom = 26;
         var areaW = Width - 24f;
         var areaH = Height - margin - bottom;
@@ -162,8 +161,8 @@ public sealed class RadarPanel : Control
             if (item.Lat is not { } lat || item.Lon is not { } lon) continue;
             // Flat-earth approximation around the centre. One degree of longitude is 111.32 km
             // times cos(latitude), about 85.3 km at 40°. One degree of latitude is 110.574 km.
-            var dxKm = (lon - cy) * 111.32 * Math.Cos(cx * Math.PI / 180);
-            var dyKm = (lat - cx) * 110.574;
+            var dxKm = (lon - centerLon) * 111.32 * Math.Cos(centerLat * Math.PI / 180);
+            var dyKm = (lat - centerLat) * 110.574;
             // This is a coarse cull. Targets in the corners beyond the outer ring still pass if
             // they fall inside the pixel bounds checked below.
             if (Math.Abs(dxKm) > _rangeKm * 1.15 || Math.Abs(dyKm) > _rangeKm * 1.15) continue;
@@ -200,11 +199,11 @@ public sealed class RadarPanel : Control
         var footer = $"本区 {inScopeCount} / 目标 {_items.Count(i => i.Lat is not null && i.Lon is not null)}";
         if (emgCount > 0) footer += "  ·  紧急 " + emgCount;
         if (_scope?.GroundOnly == true) footer += "  ·  地面范围";
-        g.DrawString(footer, Theme.UiFontSmall, emgCount > 0 ? Brushes.OrangeRed : Brushes.DimGray, 12, (float)Height - 20);
+        g.DrawString(footer, Theme.UiFontSmall, emgCount > 0 ? Brushes.OrangeRed : Brushes.DimGray, 12, Height - 20);
 
         var time = "UTC " + DateTime.UtcNow.ToString("HH:mm:ss");
         var timeSize = g.MeasureString(time, Theme.UiFontSmall);
-        g.DrawString(time, Theme.UiFontSmall, Brushes.DimGray, Width - timeSize.Width - 12, (float)Height - 20);
+        g.DrawString(time, Theme.UiFontSmall, Brushes.DimGray, Width - timeSize.Width - 12, Height - 20);
     }
 
     void DrawTarget(Graphics g, TrafficItem item, float x, float y, Color color, bool selected)
@@ -232,10 +231,9 @@ public sealed class RadarPanel : Control
             g.FillPolygon(brush, pts);
             g.DrawPolygon(pen, pts);
         }
-        var text = item.Callsign;
         var altText = item.Alt is { } ap ? Math.Round(ap).ToString("0") + "ft" : "";
         var speedText = item.Gs is { } gp ? Math.Round(gp).ToString("0") + "kt" : "";
-        var label = text + (altText.Length > 0 ? " " + altText : "");
+        var label = item.Callsign + (altText.Length > 0 ? " " + altText : "");
         var labelSize = g.MeasureString(label, Theme.UiFontSmall);
         var labelX = x + 8.0f;
         // If the label would run past the right edge, it is placed to the left of the symbol
