@@ -238,7 +238,7 @@ public sealed class AtcApi : IDisposable
             Content = new StringContent("{}", Encoding.UTF8, "application/json"),
         };
         AddToken(req);
-        try { using var resp = await _http.SendAsync(req, ct); _ = resp.StatusCode; }
+        try { using var resp = await _http.SendAsync(req, ct); }
         finally { ClearToken(); }
     }
 
